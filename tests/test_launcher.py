@@ -25,15 +25,18 @@ def app(tmp_path):
                                             start_new_session=True))
         return started[-1]
 
+    def output():
+        return (tmp_path / "out.txt").read_text()
+
     def served():
         """The stand-in server's output: the mode it was started in."""
         for _ in range(100):
-            if (tmp_path / "out.txt").read_text():
+            if output():
                 break
             time.sleep(0.1)
-        return (tmp_path / "out.txt").read_text().split()
+        return output().split()
 
-    run.root, run.served = root, served
+    run.root, run.output, run.served = root, output, served
     yield run
     for process in started:
         try:
@@ -99,4 +102,4 @@ def test_no_usable_python_waits_on_message_and_starts_nothing(app, setup, env):
     if setup:
         setup(app.root)
     stays_up(app("voice", env=env))
-    assert (app.root / ".." / "out.txt").read_text() == ""
+    assert app.output() == ""
