@@ -66,11 +66,9 @@ class Launcher
             // 3.11.
             var psi = new ProcessStartInfo(exe, "-c \"import sys,ctypes,http.server,sqlite3,wave,winsound,socket;sys.exit(0 if sys.version_info>=(3,11) else 1)\"");
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
-            var proc = Process.Start(psi);
             // A run longer than 15 s counts as failure. ExitCode is read only after the process
             // has exited.
-            try { return proc.WaitForExit(15000) && proc.ExitCode == 0; } 
-            finally { if (proc != null) ((IDisposable)proc).Dispose(); }
+            using (var proc = Process.Start(psi)) return proc.WaitForExit(15000) && proc.ExitCode == 0;
         }
         catch { return false; }
     }
