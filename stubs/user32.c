@@ -5,13 +5,17 @@
 
 typedef int (*EnumProc)(Window h, void *lp);
 static Display *dpy;
+static Atom utf8, net_wm_name;
 
 /* A window may be gone by the time it is asked about; such errors are ignored, not fatal. */
 static int ignore(Display *d, XErrorEvent *e) { return 0; }
 
 static Display *display(void)
 {
-    if (!dpy) dpy = XOpenDisplay(NULL);
+    if (!dpy && (dpy = XOpenDisplay(NULL))) {
+        utf8 = XInternAtom(dpy, "UTF8_STRING", False);
+        net_wm_name = XInternAtom(dpy, "_NET_WM_NAME", False);
+    }
     return dpy;
 }
 
@@ -32,15 +36,14 @@ static unsigned char *property(Window w, Atom name, Atom *type, unsigned long *c
    terminating 0); returns its whole length in UTF-16 units. */
 static int title(Window w, unsigned short *out, int n)
 {
-    Atom type, utf8;
+    Atom type;
     unsigned long count = 0, i = 0;
     unsigned char *s;
     int len = 0;
     XErrorHandler old;
     if (!display()) return 0;
     old = XSetErrorHandler(ignore);
-    utf8 = XInternAtom(dpy, "UTF8_STRING", False);
-    if (!(s = property(w, XInternAtom(dpy, "_NET_WM_NAME", False), &type, &count)))
+    if (!(s = property(w, net_wm_name, &type, &count)))
         s = property(w, XA_WM_NAME, &type, &count);
     XSetErrorHandler(old);
     while (s && i < count) {
